@@ -427,7 +427,7 @@ namespace Device.Lync
 					{
 						VerifyHookOwner(Device.m_Context?.Client);
 
-						var window = await Device.m_Context.Automation.StartConversation(AutomationModalities.Audio, destination.DialString);
+						var window = await Device.m_Context.Automation.StartConversation(AutomationModalities.Audio, new[] { destination.DialString });
 
 						// ReSharper disable once ConvertToNullCoalescingCompatibleExpression
 						var conversationId = FindCall(window.Conversation)?.HostId ?? CreateID();

@@ -9,7 +9,7 @@ namespace Device.Lync.Extensions
         {
             // Null when Self has no contact; the cast also throws if the setting holds something
             // other than a ContactEndpoint.
-            return (ContactEndpoint)lync.Self.Contact?.Settings[ContactSetting.DefaultEndpoint];
+            return (ContactEndpoint)lync.Self.Contact?.Settings[ContactSetting.DefaultContactEndpoint];
         }
 
         public static Task SignIn(this LyncClient lync, string username, string password)

@@ -1,3 +1,4 @@
+using System;
 using System.Collections.Generic;
 using System.Threading.Tasks;
 using Microsoft.Lync.Model;
@@ -30,10 +31,15 @@ namespace Device.Lync.Extensions
             var tcs = new TaskCompletionSource<TransferResult>();
             modality.BeginTransfer(contact, opts, ar =>
             {
-                // If EndTransfer throws, the task is never completed or faulted, so awaiting it
-                // waits forever.
-                modality.EndTransfer(out var targetState, out var contextProps, ar);
-                tcs.SetResult(new TransferResult(targetState, contextProps));
+                try
+                {
+                    modality.EndTransfer(out var targetState, out var contextProps, ar);
+                    tcs.SetResult(new TransferResult(targetState, contextProps));
+                }
+                catch (Exception e)
+                {
+                    tcs.SetException(e);
+                }
             }, null);
 
             return tcs.Task;
