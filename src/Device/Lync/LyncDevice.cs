@@ -120,9 +120,15 @@ namespace Device.Lync
 		protected override async Task InnerUnload(bool reset)
 		{
 			// Dropping the session under the lock makes later operations see a null context and do
-			// nothing.
+			// nothing; its handlers are detached so that a later load attaches only one set.
 			using (await m_Mutex.LockAsync())
 			{
+				if (m_Context != null)
+				{
+					m_Context.Client.ConversationManager.ConversationAdded -= OnConversationManagerConversationAdded;
+					m_Context.Client.ConversationManager.ConversationRemoved -= OnConversationManagerConversationRemoved;
+				}
+
 				m_Context = null;
 			}
 		}
@@ -365,7 +371,8 @@ namespace Device.Lync
 				uri = contact.Uri;
 			}
 
-			if (!uri.StartsWith(StringTable.GetString8()) && contact.UnifiedCommunicationType == UnifiedCommunicationType.Enabled)
+			if (!uri.StartsWith(StringTable.GetString8()) && contact.UnifiedCommunicationType == UnifiedCommunicationType.Enabled
+				&& !string.IsNullOrEmpty(((ContactEndpoint) p.Contact.Settings[ContactSetting.DefaultContactEndpoint]).Uri))
 			{
 				uri = ((ContactEndpoint) p.Contact.Settings[ContactSetting.DefaultContactEndpoint]).Uri;
 			}
