@@ -110,7 +110,7 @@ namespace Device.Lync
 		/// <param name="cfg">Config.</param>
 		protected override Task<object> InnerLoad(DeviceLoadInfo cfg)
 		{
-			return Task.FromResult((object) new object());
+			return Task.FromResult(new object());
 		}
 
 		/// <summary>
