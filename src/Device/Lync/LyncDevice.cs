@@ -432,7 +432,7 @@ namespace Device.Lync
 					// Returns null without dialing when no session exists.
 					if (Device.m_Context != null)
 					{
-						VerifyHookOwner(Device.m_Context?.Client);
+						VerifyHookOwner(Device.m_Context.Client);
 
 						var window = await Device.m_Context.Automation.StartConversation(AutomationModalities.Audio, new[] { destination.DialString });
 
@@ -441,13 +441,11 @@ namespace Device.Lync
 
 						// The call is reported as outgoing right away, before the client raises
 						// its own modality state changes.
-						var call = CallHub.UpdateCall(new CallUpdateInfo(conversationId, CallState.Dracting)
+						return CallHub.UpdateCall(new CallUpdateInfo(conversationId, CallState.Dracting)
 						{
 							Direction = CallDirection.Outgoing,
 							Data = window.Conversation
 						});
-
-						return call;
 					}
 				}
 
